@@ -1,0 +1,6 @@
+namespace ElroRia.ExcelUI
+{
+    public partial class ExcelGrid
+    {
+    }
+}
