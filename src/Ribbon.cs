@@ -364,6 +364,25 @@ namespace ElroRia
 
         public string GetCustomUI(string ribbonID) => RibbonXml;
 
+        /// <summary>
+        /// The ribbon XML's onLoad callback, on Excel's UI thread: keeps the ribbon, captures the
+        /// thread that dialogs and Excel calls are marshalled to, and follows workbook switches.
+        /// </summary>
+        public void OnLoad(IRibbonUI ribbonUI)
+        {
+            _ribbon = ribbonUI;
+            _staThreadId = Thread.CurrentThread.ManagedThreadId;
+            _staSyncContext = SynchronizationContext.Current;
+            _staDispatcher = Dispatcher.CurrentDispatcher;
+
+            var app = Globals.ThisAddIn?.Application;
+            if (app == null) return;
+            app.WorkbookActivate += OnWorkbookActivated;
+            app.WorkbookOpen += OnWorkbookOpened;
+            app.NewWorkbook += OnNewWorkbook;
+            app.WorkbookDeactivate += OnWorkbookDeactivated;
+        }
+
         private static bool HasActiveWorksheet()
         {
             try
@@ -863,6 +882,8 @@ namespace ElroRia
             // The ribbon is invalidated first so a cancelled or failed connection still refreshes
             // the gating.
             if (!connected) return;
+            // Entity, filters and cached lookups belonged to the previous connection.
+            ThisAddIn.Grid?.OnConnectionChanged();
 
             SetBusy("Loading configurations");
             string? accessStateWarning = null;

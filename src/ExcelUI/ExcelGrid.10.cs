@@ -21,8 +21,6 @@ using XlTableStyleElementType = Microsoft.Office.Interop.Excel.XlTableStyleEleme
 using XlYesNoGuess = Microsoft.Office.Interop.Excel.XlYesNoGuess;
 using Worksheet = Microsoft.Office.Interop.Excel.Worksheet;
 using Excel = Microsoft.Office.Interop.Excel;
-using ElroRia.Data.Dataverse;
-using ElroRia.Data.Postgres;
 
 namespace ElroRia.ExcelUI
 {
@@ -52,8 +50,8 @@ namespace ElroRia.ExcelUI
 
                 var affectedMaps = context.FkMaps
                     .Where(map => map != null &&
-                                  string.Equals(map.LookupSchemaName, committedEntity.SchemaName, StringComparison.OrdinalIgnoreCase) &&
-                                  string.Equals(map.LookupTableName, committedEntity.TableName, StringComparison.OrdinalIgnoreCase))
+                                  string.Equals(map.TargetSchema, committedEntity.SchemaName, StringComparison.OrdinalIgnoreCase) &&
+                                  string.Equals(map.TargetTable, committedEntity.TableName, StringComparison.OrdinalIgnoreCase))
                     .ToList();
 
                 if (affectedMaps.Count == 0)

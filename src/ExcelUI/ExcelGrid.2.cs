@@ -454,7 +454,7 @@ namespace ElroRia.ExcelUI
                 {
                     Entity         = _state.CurrentEntity,
                     Snapshot       = _snapshot,
-                    SnapshotIndex  = StatusColHelpers.BuildSnapshotIndex(_snapshot),
+                    SnapshotIndex  = IndexByRowKey(_snapshot),
                     Columns        = _cols,
                     FkMaps         = _fkMaps,
                     // Record exactly which database this data was read from, so later
@@ -534,7 +534,7 @@ namespace ElroRia.ExcelUI
             }
 
             var shouldReview = await InvokeOnUiThreadAsync(() =>
-                EnglishConfirmationDialog.Show(
+                ConfirmationDialogWindow.Show(
                     ExcelWindow.GetOwner(_app),
                     "Review Primary Key Columns",
                     $"'{entity.SchemaName}.{entity.TableName}' has not been reviewed for ElroRia yet.\n\nDetected values are only suggestions.\n\nPlease confirm the primary key column(s) before first use.",

@@ -6,14 +6,9 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Windows.Forms;
 using Newtonsoft.Json;
-using ElroRia.Config;
-using ElroRia.Helpers;
 using ElroRia.Models;
 using ElroRia.Services;
-using ElroRia.Services.AzureSql;
 using ElroRia.Services.Databricks;
-using ElroRia.Services.PostgreSql;
-using ElroRia.Services.SqlServer;
 
 using Excel = Microsoft.Office.Interop.Excel;
 using Forms = System.Windows.Forms;

@@ -5,7 +5,6 @@ using System.Linq;
 using Microsoft.Office.Interop.Excel;
 using ElroRia.Models;
 using ElroRia.Services;
-using ElroRia.State;
 using Excel = Microsoft.Office.Interop.Excel;
 
 namespace ElroRia.ExcelUI

@@ -23,7 +23,7 @@ namespace ElroRia.ExcelUI
         /// checks never see data an earlier check rejected. A null return means the problem was
         /// already reported through the log or its own UI, so callers get no message text.
         /// </summary>
-        public async Task<string> SubmitAsync(CancellationToken ct)
+        public async Task<string> SubmitAsync(CancellationToken ct = default)
         {
             bool eventsEnabled;
             // Reading EnableEvents can throw while Excel is busy; treating that as enabled skips
@@ -202,12 +202,12 @@ namespace ElroRia.ExcelUI
                 // it is modal to Excel. Without a ribbon it is shown directly on the current
                 // thread.
                 await ribbonForConfirmation.InvokeOnUiThreadAsync(() =>
-                    answer = ConfirmationDialogWindow.Show(GetWin32Owner(), "Commit Changes", confirmMsg, okLabel: "OK", cancelLabel: "Cancel"));
+                    answer = ConfirmationDialogWindow.Show(GetWin32Owner(), "Commit Changes", confirmMsg, confirmText: "OK", cancelText: "Cancel"));
             }
             else
             {
                 var owner = ExcelWindow.GetOwner(_app);
-                answer = ConfirmationDialogWindow.Show(owner, "Commit Changes", confirmMsg, okLabel: "OK", cancelLabel: "Cancel");
+                answer = ConfirmationDialogWindow.Show(owner, "Commit Changes", confirmMsg, confirmText: "OK", cancelText: "Cancel");
             }
 
             if (!answer)
@@ -292,7 +292,7 @@ namespace ElroRia.ExcelUI
                     await RefreshSheetAsync(sheetName, entity, ct);
 
                     Ribbon.Current?.SetBusyMessage("Refreshing dependent lookups...");
-                    await RefreshDependentLookupsAsync(entity, ct);
+                    await RefreshLookupColumnsAfterCommitAsync(entity);
 
                     // Format applied result message
                     int inserted = 0, updated = 0, deleted = 0;

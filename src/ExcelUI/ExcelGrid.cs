@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using ElroRia.Infrastructure;
 using ElroRia.Models;
 using ElroRia.Services;
 using Excel = Microsoft.Office.Interop.Excel;

@@ -409,7 +409,7 @@ namespace ElroRia.ExcelUI
                 {
                     // A failed dependent refresh is ignored here, because the commit it follows
                     // has already been applied.
-                    await RefreshDependentLookupsAsync(committedEntity, ct);
+                    await RefreshLookupColumnsAfterCommitAsync(committedEntity);
                 }
                 catch (Exception)
                 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json;
-using ElroRia.Core;
 using ElroRia.Models;
 using ElroRia.Services.Postgres;
 

@@ -1,10 +1,11 @@
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using DiffEngine;
 
 namespace ElroRia.Services
 {
+    using static DiffEngine;
+
   /// <summary>
   /// Runs one kind of change per call in batches and reports counts through DmlBatchStats.
   /// </summary>

@@ -4,9 +4,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
-using ElroRia.Core;
-using ElroRia.Loader;
-using ElroRia.Loader.State;
 using ElroRia.Models;
 using System.Reflection;
 using System.Diagnostics;
@@ -374,15 +371,10 @@ namespace ElroRia.Services
                     LicenseMessage = licenseMessage,
                     VersionMessage = versionMessage,
                     Message = CombineMessages(licenseMessage, versionMessage),
+                    EntitlementsVerified = result.Entitlements?.Verified ?? true,
                     Entitlements = result.Entitlements?.Verified == null
                         ? null
-                        : new Entitlements
-                        {
-                            Verified = result.Entitlements.Verified.Value,
-                            Tier = result.Entitlements.Tier,
-                            ExpiresAt = result.Entitlements.ExpiresAt,
-                            Features = result.Entitlements.Features
-                        },
+                        : Entitlements.FromFeatureMap(result.Entitlements.Tier, result.Entitlements.ExpiresAt, result.Entitlements.Features),
                     Messages = result.Messages ?? new List<BroadcastMessage>()
                 };
             }

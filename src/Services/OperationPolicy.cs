@@ -1,10 +1,11 @@
 using System;
 using System.Collections.Generic;
-using DiffEngine;
 using ElroRia.Models;
 
 namespace ElroRia.Services
 {
+    using static DiffEngine;
+
     public static class OperationPolicy
     {
         /// <summary>

@@ -3,11 +3,12 @@ using System.Collections.Generic;
 using System.Data;
 using System.Threading;
 using System.Threading.Tasks;
-using DiffEngine;
 using ElroRia.Models;
 
 namespace ElroRia.Services
 {
+    using static DiffEngine;
+
     /// <summary>
     /// Composite <see cref="IDataService"/> that dispatches every call to the
     /// concrete service for the currently active server type. The

@@ -962,7 +962,8 @@ namespace ElroRia.Services
                         TargetTable = lookupConfig.TargetTable,
                         TargetKeyColumnName = lookupConfig.TargetKeyColumn,
                         DisplayExpression = displayExpr,
-                        DisplayColumnName = lookupConfig.SourceColumn
+                        DisplayColumnName = lookupConfig.SourceColumn,
+                        FilterPredicate = lookupConfig.FilterPredicate
                     };
 
                     lookups.Add(map);
@@ -1190,7 +1191,7 @@ namespace ElroRia.Services
                 {
                     string pkSig = primaryKey.CreateRowKey(
                         col => dt.Columns.Contains(col) ? row[col] : null,
-                        coalescePlaceholders: true);
+                        keepEmptyText: true);
 
                     // Rows with a blank key are skipped and never reported as duplicates.
                     if (string.IsNullOrWhiteSpace(pkSig))

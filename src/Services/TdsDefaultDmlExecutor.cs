@@ -7,13 +7,14 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using DiffEngine;
 using Microsoft.Data.SqlClient;
 using ElroRia.Models;
 using static ElroRia.Services.SqlBatchHelpers;
 
 namespace ElroRia.Services
 {
+    using static DiffEngine;
+
     internal class TdsDefaultDmlExecutor : IDmlExecutor
     {
         private readonly Func<string, string, object> _convertToSqlValue;

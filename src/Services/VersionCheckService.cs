@@ -2,7 +2,6 @@ using System;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
-using ElroRia.Core;
 
 namespace ElroRia.Services
 {

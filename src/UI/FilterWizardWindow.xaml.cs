@@ -266,7 +266,7 @@ namespace ElroRia.UI
                     try
                     {
                         DataTable lookupData = await _lookups.GetAsync(map);
-                        var picker = new LookupMultiSelectWindow(lookupData, allowEntireTable: false)
+                        var picker = new LookupMultiSelectWindow(lookupData, useDisplayValue: false)
                         {
                             Owner = this
                         };

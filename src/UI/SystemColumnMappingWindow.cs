@@ -212,7 +212,7 @@ namespace ElroRia.UI
             // Leaving RowVersion empty is allowed, but only after the user explicitly confirms.
             if (_supportsRowVersion && string.IsNullOrWhiteSpace(RowVersionColumn))
             {
-                var proceedWithoutRowVersion = EnglishConfirmationDialog.Show(
+                var proceedWithoutRowVersion = ConfirmationDialogWindow.Show(
                     owner,
                     "RowVersion Missing",
                     "No RowVersion column is selected.\n\nElroRia can continue, but optimistic concurrency protection will be disabled for this table.\n\nDo you want to continue without RowVersion?",
@@ -232,7 +232,7 @@ namespace ElroRia.UI
                 !string.IsNullOrWhiteSpace(selectedRowVersion.ColumnName) &&
                 !string.Equals(selectedRowVersion.DataType, "Byte[]", StringComparison.OrdinalIgnoreCase))
             {
-                var keepSelection = EnglishConfirmationDialog.Show(
+                var keepSelection = ConfirmationDialogWindow.Show(
                     owner,
                     "RowVersion Warning",
                     "The selected RowVersion column is not a binary/rowversion type. ElroRia expects RowVersion to come from a SQL rowversion/timestamp-style column.\n\nDo you want to keep this selection anyway?",
@@ -297,7 +297,7 @@ namespace ElroRia.UI
                 return true;
             }
 
-            return EnglishConfirmationDialog.Show(
+            return ConfirmationDialogWindow.Show(
                 WpfDialogHost.AsWin32Owner(this),
                 $"{role} Warning",
                 $"The selected column for '{role}' is '{choice.ColumnName}' with data type '{choice.DataType}'.\n\nElroRia normally expects a {expectedTypeDescription} column for this mapping.\n\nDo you want to keep this selection anyway?",

@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using ElroRia.Models;
+using ValidationRule = ElroRia.Models.ValidationRule;
 
 namespace ElroRia.UI
 {

@@ -473,7 +473,8 @@ namespace ElroRia.Services.Databricks
                     TargetTable = lookup.TargetTable,
                     TargetKeyColumnName = lookup.TargetKeyColumn,
                     DisplayExpression = SqlReadGuard.BuildDisplayExpression(lookup.DisplayColumn, lookup.SecondDisplayColumn, lookup.Separator, true),
-                    DisplayColumnName = lookup.SourceColumn
+                    DisplayColumnName = lookup.SourceColumn,
+                    FilterPredicate = lookup.FilterPredicate
                 });
             }
             return result;

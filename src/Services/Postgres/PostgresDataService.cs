@@ -196,7 +196,8 @@ namespace ElroRia.Services.Postgres
                     TargetTable = lookup.TargetTable,
                     TargetKeyColumnName = lookup.TargetKeyColumn,
                     DisplayExpression = SqlReadGuard.BuildDisplayExpression(lookup.DisplayColumn, lookup.SecondDisplayColumn, lookup.Separator, SqlDialect.PostgreSql),
-                    DisplayColumnName = lookup.SourceColumn
+                    DisplayColumnName = lookup.SourceColumn,
+                    FilterPredicate = lookup.FilterPredicate
                 });
             }
 

@@ -1,0 +1,30 @@
+using System.Linq;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace ElroRia.Tests
+{
+    public class StartupTests
+    {
+        [Fact]
+        public async Task Startup_joins_the_services_so_a_postgres_connection_lists_the_tables()
+        {
+            string db = Pg.CreateDatabase("CREATE TABLE public.customers (id int PRIMARY KEY, name text)");
+            using (new ApiStandIn(latestVersion: "99.0.0"))
+            using (var excel = new ExcelSession())
+            {
+                await excel.AddIn.BackgroundChecks;
+                Assert.False(ThisAddIn.State.Entitlements.HasProFeatures);
+                Assert.True(ThisAddIn.State.UpdateAvailable);
+                Assert.Equal("99.0.0", ThisAddIn.State.LatestVersion);
+
+                Pg.FillState(ThisAddIn.State, db);
+                await ThisAddIn.Auth.ConnectAsync();
+                Assert.True(ThisAddIn.State.IsConnected);
+
+                var tables = await ThisAddIn.Data.GetEntitiesAsync();
+                Assert.Contains(tables, t => t.SchemaName == "public" && t.TableName == "customers");
+            }
+        }
+    }
+}
