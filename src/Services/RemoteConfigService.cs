@@ -456,6 +456,11 @@ namespace ElroRia.Services
                     "The configuration server did not respond in time. Please try again.",
                     ex);
             }
+            catch (InvalidOperationException)
+            {
+                // The 403 answer's "Configurator required" message reaches the caller.
+                throw;
+            }
             catch (Exception)
             {
                 return null;

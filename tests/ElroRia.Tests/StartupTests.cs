@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.Linq;
+using ElroRia.Models;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -25,6 +27,19 @@ namespace ElroRia.Tests
                 var tables = await ThisAddIn.Data.GetEntitiesAsync();
                 Assert.Contains(tables, t => t.SchemaName == "public" && t.TableName == "customers");
             }
+        }
+
+        [Fact]
+        public void Entitlements_take_their_flags_from_the_licence_feature_map()
+        {
+            var ent = Entitlements.FromFeatureMap(" Pro ", "2027-01-15T00:00:00Z",
+                new Dictionary<string, bool> { ["accessControl"] = true, ["validationRules"] = false });
+
+            Assert.Equal("pro", ent.Tier);
+            Assert.True(ent.AccessControl);
+            Assert.False(ent.ValidationRules);
+            Assert.True(ent.HasProFeatures);
+            Assert.False(Entitlements.FromFeatureMap("", null, null).HasProFeatures);
         }
     }
 }
