@@ -530,6 +530,10 @@ namespace ElroRia.ExcelUI
                 entity.PrimaryKeyColumn = existingConfig.PrimaryKeyColumn ?? entity.PrimaryKeyColumn;
                 entity.BusinessKeyColumn = existingConfig.BusinessKeyColumn;
                 entity.RowVersionColumn = existingConfig.RowVersionColumn;
+                // The entity was listed before any Configure Table save; the load must use the
+                // default filter and order saved since.
+                entity.DefaultOrderBy = existingConfig.DefaultOrderBy;
+                entity.FilterPredicate = existingConfig.FilterPredicate;
                 return true;
             }
 

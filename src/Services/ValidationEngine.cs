@@ -224,10 +224,10 @@ namespace ElroRia.Services
                     // judge values they can read.
                     if (!isEmptyValue && TryParseNumericOrDate(valueStr, valueObj, out var minNum, out var minDate, out var minIsDate))
                     {
-                        if (minIsDate)
+                        if (minIsDate || IsSerialDateForDateRule(preparedRule, minNum, out minDate))
                         {
-                            // A date value compared against a rule that only parsed as a number,
-                            // or the reverse, is not checked.
+                            // A date value compared against a rule that only parsed as a number is
+                            // not checked; a number against a date-only rule is a serial date.
                             if (preparedRule.DateRuleValue.HasValue && minDate < preparedRule.DateRuleValue.Value)
                                 return CreateError(rowIndex, columnName, valueStr, rule, $"{columnName} must be on or after {preparedRule.DateRuleValue.Value:yyyy-MM-dd}");
                         }
@@ -242,7 +242,7 @@ namespace ElroRia.Services
                 case ValidationRuleType.MaxValue:
                     if (!isEmptyValue && TryParseNumericOrDate(valueStr, valueObj, out var maxNum, out var maxDate, out var maxIsDate))
                     {
-                        if (maxIsDate)
+                        if (maxIsDate || IsSerialDateForDateRule(preparedRule, maxNum, out maxDate))
                         {
                             if (preparedRule.DateRuleValue.HasValue && maxDate > preparedRule.DateRuleValue.Value)
                                 return CreateError(rowIndex, columnName, valueStr, rule, $"{columnName} must be on or before {preparedRule.DateRuleValue.Value:yyyy-MM-dd}");
@@ -437,6 +437,19 @@ namespace ElroRia.Services
             }
 
             return false;
+        }
+
+        /// <summary>
+        /// Date cells reach the engine as Excel serial numbers (Range.Value2), so a rule whose bound
+        /// is only a date reads a number as the date it stands for.
+        /// </summary>
+        private static bool IsSerialDateForDateRule(PreparedRule preparedRule, double number, out DateTime date)
+        {
+            date = DateTime.MinValue;
+            if (preparedRule.NumericRuleValue.HasValue || !preparedRule.DateRuleValue.HasValue || number < 1 || number > 2958465)
+                return false;
+            date = ExcelSerialDate.FromSerial(number);
+            return true;
         }
 
         private static bool IsNewRow(DataRow row)

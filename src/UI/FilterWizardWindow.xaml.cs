@@ -456,10 +456,10 @@ namespace ElroRia.UI
             var conditions = ConditionsListBox.Items.Cast<ConditionRow>().Select(row => row.Condition).ToList();
             string generated = FilterBuilder.BuildWhere(conditions, _cols, ServerTypes.DialectFor(ThisAddIn.State?.ServerType)) ?? string.Empty;
 
-            // Earlier filter text is kept and joined with AND, e.g. "A=1" plus "B=2" gives "A=1
-            // AND B=2".
+            // Earlier filter text is kept, bracketed so an OR in it stays local, and joined with
+            // AND, e.g. "A=1 OR A=2" plus "(B=2)" gives "(A=1 OR A=2) AND (B=2)".
             if (!string.IsNullOrWhiteSpace(_priorSql) && !string.IsNullOrWhiteSpace(generated))
-                SqlTextBox.Text = _priorSql + " AND " + generated;
+                SqlTextBox.Text = "(" + _priorSql + ") AND " + generated;
             else if (!string.IsNullOrWhiteSpace(generated))
                 SqlTextBox.Text = generated;
             else
