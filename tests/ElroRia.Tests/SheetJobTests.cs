@@ -217,6 +217,25 @@ INSERT INTO public.reading SELECT g, g FROM generate_series(1, 60) g;";
         }
 
         [Fact]
+        public async Task Activating_a_loaded_sheet_makes_its_table_current_and_closing_with_edits_asks_first()
+        {
+            using (var s = await Session.StartAsync(Customer(), Country()))
+            {
+                var customers = await s.LoadAsync("customer");
+                await s.LoadAsync("country");
+                Assert.Equal("country", ThisAddIn.State.CurrentEntity.TableName);
+
+                s.Sheet("customer").Activate();
+                Assert.Equal("customer", ThisAddIn.State.CurrentEntity.TableName);
+
+                // With an uncommitted edit, closing the workbook first asks (a WPF confirmation).
+                Cell(customers, 1, "name").Value2 = "Annabel";
+                var wb = (Excel.Workbook)s.Sheet("customer").Parent;
+                Assert.True(await StopsAtWpf(() => { wb.Close(); return Task.CompletedTask; }));
+            }
+        }
+
+        [Fact]
         public async Task A_lookup_with_a_filter_offers_only_the_rows_it_lets_through()
         {
             var cfg = Customer(c => c.Lookups["country_code"].FilterPredicate = "code <> 'IT'");
