@@ -34,8 +34,7 @@ namespace ElroRia.Tests
         /// </summary>
         public static async Task<List<string>> RefreshAsync(ExcelSession excel, string column)
         {
-            try { await ThisAddIn.Grid.RefreshAsync(); }
-            catch (System.Exception ex) when (ex.ToString().Contains("PresentationFramework")) { }
+            await Wpf.StopsAtWpf(() => ThisAddIn.Grid.RefreshAsync());
             var lo = excel.App.Worksheets.Cast<Excel.Worksheet>().SelectMany(w => w.ListObjects.Cast<Excel.ListObject>()).SingleOrDefault();
             return lo == null ? null : Enumerable.Range(1, lo.ListRows.Count)
                 .Select(r => System.Convert.ToString(lo.ListColumns[column].DataBodyRange.Cells[r, 1].Value2)).ToList();

@@ -89,14 +89,7 @@ INSERT INTO public.reading SELECT g, g FROM generate_series(1, 60) g;";
         /// Runs RefreshAsync; its last step activates the ribbon tab (Ribbon can't load without
         /// WPF), which is the one failure let through.
         /// </summary>
-        private static async Task RefreshAsync() => Assert.True(await StopsAtWpf(() => ThisAddIn.Grid.RefreshAsync()));
-
-        /// <summary>True when the job ran until it reached the ribbon or a window, which can't load here.</summary>
-        private static async Task<bool> StopsAtWpf(Func<Task> job)
-        {
-            try { await job(); return false; }
-            catch (Exception ex) when (ex.ToString().Contains("PresentationFramework")) { return true; }
-        }
+        private static async Task RefreshAsync() => Assert.True(await Wpf.StopsAtWpf(() => ThisAddIn.Grid.RefreshAsync()));
 
         private static Excel.Range Cell(Excel.ListObject lo, int row, string column) => lo.ListColumns[column].DataBodyRange.Cells[row, 1];
 
@@ -231,7 +224,7 @@ INSERT INTO public.reading SELECT g, g FROM generate_series(1, 60) g;";
                 // With an uncommitted edit, closing the workbook first asks (a WPF confirmation).
                 Cell(customers, 1, "name").Value2 = "Annabel";
                 var wb = (Excel.Workbook)s.Sheet("customer").Parent;
-                Assert.True(await StopsAtWpf(() => { wb.Close(); return Task.CompletedTask; }));
+                Assert.True(await Wpf.StopsAtWpf(() => { wb.Close(); return Task.CompletedTask; }));
             }
         }
 
@@ -270,7 +263,7 @@ INSERT INTO public.reading SELECT g, g FROM generate_series(1, 60) g;";
 
                 // With AllowDelete off, the grid tells the user (in the details window) and marks nothing.
                 await ThisAddIn.Config.SetTableConfigAsync(ThisAddIn.State.SqlServer, ThisAddIn.State.Database, Customer(c => c.AllowDelete = false));
-                Assert.True(await StopsAtWpf(() => { Session.Grid.ToggleDeleteForSelection(); return Task.CompletedTask; }));
+                Assert.True(await Wpf.StopsAtWpf(() => { Session.Grid.ToggleDeleteForSelection(); return Task.CompletedTask; }));
                 Assert.Equal(new[] { "", "", "" }, Column(lo, "__Delete"));
             }
         }
@@ -289,7 +282,7 @@ INSERT INTO public.reading SELECT g, g FROM generate_series(1, 60) g;";
                 TypeNewRow(ws, lo, ("id", 4), ("country_code", "France"));
 
                 // With issues found, ValidateFullAsync goes on to show them in the details window.
-                Assert.True(await StopsAtWpf(() => Session.Grid.ValidateFullAsync()));
+                Assert.True(await Wpf.StopsAtWpf(() => Session.Grid.ValidateFullAsync()));
 
                 // What it found, one level down: the rule and the required (NOT NULL) name of the new row.
                 var current = Extract(s.Sheet("customer").ListObjects["wbcList"]);

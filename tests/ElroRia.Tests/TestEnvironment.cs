@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading.Tasks;
 using ElroRia.Backend;
 using Npgsql;
 using Xunit;
@@ -83,6 +84,19 @@ namespace ElroRia.Tests
         {
             Environment.SetEnvironmentVariable("ELRORIA_API_BASE", null);
             _server.Dispose();
+        }
+    }
+
+    internal static class Wpf
+    {
+        /// <summary>
+        /// Runs a job of the add-in; true when it ran until it reached the ribbon or a window, whose
+        /// WPF types can't load under Mono (that failure is the one let through).
+        /// </summary>
+        public static async Task<bool> StopsAtWpf(Func<Task> job)
+        {
+            try { await job(); return false; }
+            catch (Exception ex) when (ex.ToString().Contains("PresentationFramework")) { return true; }
         }
     }
 
