@@ -47,8 +47,8 @@ namespace ElroRia.ExcelUI
             try
             {
                 bool was = true;
-                try { was = _app.Interactive; } catch { }
-                try { _app.Interactive = false; } catch { }
+                was = _app.Interactive;
+                _app.Interactive = false;
                 // Reading and then restoring Interactive makes Excel reject the call while a cell
                 // is being edited, which surfaces as a COMException; the original value is put
                 // back either way.
@@ -95,7 +95,7 @@ namespace ElroRia.ExcelUI
                 {
                     lastError = ex;
                     _log.Status($"Excel is still busy after commit; retrying refresh ({attempt}/5)...");
-                    await Task.Delay(delayMs, ct).ConfigureAwait(false);
+                    await Task.Delay(delayMs, ct);
                     // Waits of 400, 800, 1600 and 2000 ms; the doubling is capped at 2000.
                     delayMs = Math.Min(delayMs * 2, 2000);
                 }
