@@ -242,6 +242,7 @@ namespace ElroRia.ExcelUI
                 var roFix = new System.Text.StringBuilder();
                 if (data.Columns.Contains(rk))
                 {
+                    var currentKeys = new HashSet<string>(data.Rows.Cast<DataRow>().Select(x => Convert.ToString(x[rk] ?? string.Empty)), StringComparer.Ordinal);
                     for (int ri = 0; ri < data.Rows.Count; ri++)
                     {
                         var row = data.Rows[ri];
@@ -250,12 +251,14 @@ namespace ElroRia.ExcelUI
                         var rowKeyStr = Convert.ToString(row[rk] ?? string.Empty);
                         // The row key column is itself read-only. This compares by position,
                         // because a changed key cannot be used to find its own original row. Row
-                        // ri is matched to snapshot row ri, so this only holds while rows have not
-                        // been inserted, removed or reordered above it.
+                        // ri is matched to snapshot row ri, and is only restored when its current
+                        // key is not a snapshot key and the original key is no longer on any row,
+                        // so inserted, removed or reordered rows are left alone.
                         if (hasRk && ctxSnap.Columns.Contains(rk) && ri < snapshotRows.Count)
                         {
                             var orig = Convert.ToString(snapshotRows[ri][rk] ?? string.Empty);
-                            if (!string.IsNullOrWhiteSpace(orig) && orig != "0" && !string.Equals(rowKeyStr, orig, StringComparison.Ordinal))
+                            if (!string.IsNullOrWhiteSpace(orig) && orig != "0" && !string.Equals(rowKeyStr, orig, StringComparison.Ordinal)
+                                && !currentKeys.Contains(orig) && !snapByKey.ContainsKey(rowKeyStr))
                             {
                                 var tgt = TryGetListCell(lo, listColumnIndexByName, ri + 1, rk);
                                 if (tgt != null)
