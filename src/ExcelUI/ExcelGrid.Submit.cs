@@ -163,9 +163,11 @@ namespace ElroRia.ExcelUI
                         "Refreshing sheet…";
                     _log.Status(msg.Replace("\n", " "));
                     await RefreshSheetAsync(sheetName, entity, ct);
+                    Ribbon.Current?.SetIdle();
                     return msg;
                 }
 
+                Ribbon.Current?.SetIdle();
                 _log.Status("Nothing to submit.");
                 return "Nothing to submit (no changes detected).";
             }
@@ -212,6 +214,7 @@ namespace ElroRia.ExcelUI
 
             if (!answer)
             {
+                Ribbon.Current?.SetIdle();
                 _log.Status("Submit cancelled by user.");
                 return "Submit cancelled.";
             }
