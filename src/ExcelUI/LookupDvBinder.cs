@@ -184,7 +184,8 @@ namespace ElroRia.ExcelUI
         private Excel.Worksheet EnsureHiddenLookupSheet(string name, Excel.Worksheet returnTo)
         {
             Excel.Worksheet sheet = null;
-            foreach (Excel.Worksheet candidate in _app.Worksheets)
+            var workbook = (Excel.Workbook)returnTo.Parent;
+            foreach (Excel.Worksheet candidate in workbook.Worksheets)
             {
                 // Sheet names in Excel ignore case, so the match does too.
                 if (candidate.Name.Equals(name, StringComparison.OrdinalIgnoreCase))
@@ -195,7 +196,7 @@ namespace ElroRia.ExcelUI
             }
             if (sheet == null)
             {
-                sheet = (Excel.Worksheet)_app.Worksheets.Add();
+                sheet = (Excel.Worksheet)workbook.Worksheets.Add();
                 sheet.Name = name;
             }
             // Very hidden sheets can only be unhidden from code, not from the Unhide dialog.
@@ -230,7 +231,9 @@ namespace ElroRia.ExcelUI
                                 break;
                             }
                         }
-                        Excel.Range target = column?.DataBodyRange;
+                        Excel.Range target = column != null
+                            ? column.DataBodyRange ?? column.Range.Offset[1, 0].Resize[1, 1]
+                            : null;
                         if (target != null)
                         {
                             // Formula1 is read before Delete because it names the defined name to
