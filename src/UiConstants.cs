@@ -31,7 +31,7 @@ namespace ElroRia
         {
             var invalidChars = new[] { ':', '\\', '/', '?', '*', '[', ']' };
             string clean = new string((name ?? string.Empty).Where(c => !invalidChars.Contains(c)).ToArray()).Trim();
-            if (clean.Length > 28 && !(clean.Length == 31 && clean.EndsWith("...", StringComparison.Ordinal)))
+            if (clean.Length > 31)
                 clean = clean.Substring(0, 28) + "...";
             return clean.Length == 0 ? "Data" : clean;
         }

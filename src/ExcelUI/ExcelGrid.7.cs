@@ -120,15 +120,11 @@ namespace ElroRia.ExcelUI
                 .Where(c => !invalidChars.Contains(c))
                 .ToArray()).Trim();
 
-            if (sanitized.Length > 28)
+            if (sanitized.Length > 31)
             {
-                // Excel limit is 31 chars. With "..." suffix, we need max 28 chars of content.
-                if (!(sanitized.Length == 31 && sanitized.EndsWith("...", StringComparison.Ordinal)))
-                {
-                    // Keep 28 characters and add "...", so a 40-character name becomes 28 + 3 = 31
-                    // characters, which is Excel's sheet-name limit.
-                    sanitized = sanitized.Substring(0, 28) + "...";
-                }
+                // Keep 28 characters and add "...", so a 40-character name becomes 28 + 3 = 31
+                // characters, which is Excel's sheet-name limit.
+                sanitized = sanitized.Substring(0, 28) + "...";
             }
 
             // A name made only of rejected characters ends up empty, so it falls back to the same

@@ -93,16 +93,9 @@ namespace ElroRia.ExcelUI
             string cleanName = new string(name.Where(c => !invalidChars.Contains(c)).ToArray()).Trim();
 
             // Excel sheet names cannot exceed 31 characters.
-            if (cleanName.Length > 28)
-            {
-                // A name of exactly 31 characters that already ends in "..." is taken as shortened
-                // before and kept, so repeated calls do not keep adding dots. Example: a
-                // 40-character name becomes 28 characters plus "...", 31 in all.
-                if (!(cleanName.Length == 31 && cleanName.EndsWith("...", StringComparison.Ordinal)))
-                {
-                    cleanName = cleanName.Substring(0, 28) + "...";
-                }
-            }
+            // Example: a 40-character name becomes 28 characters plus "...", 31 in all.
+            if (cleanName.Length > 31)
+                cleanName = cleanName.Substring(0, 28) + "...";
 
             if (string.IsNullOrWhiteSpace(cleanName))
                 cleanName = "Data";
