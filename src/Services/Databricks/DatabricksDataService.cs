@@ -1642,7 +1642,7 @@ namespace ElroRia.Services.Databricks
                     return DatabricksSqlDialect.NormalizeNumericToString(value);
 
                 // Excel can send dates as OLE Automation serial numbers.
-                return (type == "date" || type == "timestamp_ltz" || type == "timestamp_ntz") && (value is double || value is float || value is decimal)
+                return (type == "date" || type == "timestamp_ltz" || type == "timestamp_ntz") && (value is double || value is float || value is decimal || value is long || value is int)
                     ? DateTime.FromOADate(Convert.ToDouble(value, CultureInfo.InvariantCulture))
                     : value;
             }
