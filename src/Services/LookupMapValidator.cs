@@ -304,7 +304,8 @@ namespace ElroRia.Services
             if (sourceFamily == ValueFamily.Unknown || lookupIdFamily == ValueFamily.Unknown)
                 return null;
 
-            // Binary, Guid and DateTime each demand the same family on both sides; this is checked
+            // Binary, Guid and DateTime each demand the same family on both sides, except that a
+            // String side whose sampled values all read as Guids may pair with Guid; this is checked
             // in that order, so Binary against Guid reports the Binary message.
             if (sourceFamily == ValueFamily.Binary || lookupIdFamily == ValueFamily.Binary)
             {
@@ -315,7 +316,9 @@ namespace ElroRia.Services
 
             if (sourceFamily == ValueFamily.Guid || lookupIdFamily == ValueFamily.Guid)
             {
-                if (sourceFamily != lookupIdFamily)
+                var stringHoldsGuids = (sourceFamily == ValueFamily.String || lookupIdFamily == ValueFamily.String)
+                    && (sampleValues ?? Enumerable.Empty<string>()).All(value => Guid.TryParse(value, out _));
+                if (sourceFamily != lookupIdFamily && !stringHoldsGuids)
                     return "The source column is not compatible with the lookup key type.";
                 return null;
             }

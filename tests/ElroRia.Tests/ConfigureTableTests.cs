@@ -177,10 +177,11 @@ INSERT INTO public.people VALUES (1,'A','r1','x'),(2,'A','r2','y'),(3,'B',NULL,'
         [InlineData("Guid", "6f9619ff-8b86-d011-b42d-00cf4fc964ff", "Int32", "1", false)]
         [InlineData("Decimal", "1.5|2", "Int32", "1|2", false)]
         [InlineData("DateTime", "2024-01-01", "String", "A", false)]
+        [InlineData("String", "6f9619ff-8b86-d011-b42d-00cf4fc964ff", "Guid", "6f9619ff-8b86-d011-b42d-00cf4fc964ff", true)]
         public void Source_and_lookup_key_types_must_be_compatible(string sourceClr, string source, string idType, string ids, bool valid)
         {
             Type t = Type.GetType("System." + idType);
-            var result = Validate(sourceClr, source.Split('|'), t, ids.Split('|').Select(i => Convert.ChangeType(i, t)));
+            var result = Validate(sourceClr, source.Split('|'), t, ids.Split('|').Select(i => t == typeof(Guid) ? Guid.Parse(i) : Convert.ChangeType(i, t)));
             Assert.Equal(valid, result.IsValid);
         }
 
