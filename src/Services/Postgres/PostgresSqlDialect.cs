@@ -255,7 +255,7 @@ namespace ElroRia.Services.Postgres
                 string remainder = host.Substring(close + 1).Trim();
                 // Brackets are stripped; an empty "[]" host is rejected.
                 host = host.Substring(1, close - 1);
-                if (host.Length == 0) return false;
+                if (host.Length == 0 || host.IndexOfAny(new[] { ' ', ';', '=', '\'', '"', '?', '#' }) >= 0) return false;
                 if (remainder.Length == 0) return true;
                 // After the closing bracket only ":port" or ",port" is accepted.
                 if (remainder[0] != ':' && remainder[0] != ',') return false;
