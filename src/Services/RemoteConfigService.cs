@@ -442,7 +442,10 @@ namespace ElroRia.Services
                         "Configurator required: once Setup mode is locked, only configurators can save shared configuration for this database.");
                 }
 
-                return null;
+                var serverReason = TryReadServerError(body);
+                throw new InvalidOperationException(serverReason == null
+                    ? $"Could not save the shared configuration to Azure (HTTP {(int)response.StatusCode})."
+                    : $"Could not save the shared configuration to Azure (HTTP {(int)response.StatusCode}): {serverReason}");
             }
             catch (HttpRequestException ex)
             {
@@ -458,7 +461,8 @@ namespace ElroRia.Services
             }
             catch (InvalidOperationException)
             {
-                // The 403 answer's "Configurator required" message reaches the caller.
+                // The 403 answer's "Configurator required" message, or the server's reason for
+                // another refusal, reaches the caller.
                 throw;
             }
             catch (Exception)
