@@ -2115,11 +2115,11 @@ namespace ElroRia.Services
                 // Binary types: parsed from a hex string
                 if (SqlTypeClassifier.IsBinary(dataType))
                 {
-                    // Values that are not valid hex become NULL
+                    // Values that are not valid hex are passed on as text, and the server then rejects them
                     var bytes = HexStringToByteArray(strValue);
                     if (bytes != null)
                         return bytes;
-                    return DBNull.Value;
+                    return strValue;
                 }
 
                 // Default: return as string (for nvarchar, varchar, nchar, char, text, xml, etc.)
