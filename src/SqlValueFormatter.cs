@@ -33,7 +33,9 @@ namespace ElroRia
                 case DateTime dt:    return FromDateTime(dt);
                 case DateTimeOffset dto:
                     // The offset is included so values in different zones produce different text.
-                    return dto.ToString("yyyy-MM-dd HH:mm:sszzz", CultureInfo.InvariantCulture);
+                    return dto.Millisecond != 0
+                        ? dto.ToString("yyyy-MM-dd HH:mm:ss.fffzzz", CultureInfo.InvariantCulture)
+                        : dto.ToString("yyyy-MM-dd HH:mm:sszzz", CultureInfo.InvariantCulture);
                 case TimeSpan ts:    return ts.ToString("c", CultureInfo.InvariantCulture);
                 case byte[] bytes:   return ToHexString(bytes);
                 default:
