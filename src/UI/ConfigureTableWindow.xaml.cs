@@ -241,6 +241,7 @@ namespace ElroRia.UI
         private ColumnRow _draggedRow;
         private Point _dragStartPoint;
         private bool _dragCandidate;
+        private int _columnLoadVersion;
 
         public ConfigureTableWindow(AuthService auth, ILog log,
             string initialSchema = null, string initialTable = null)
@@ -616,6 +617,7 @@ namespace ElroRia.UI
 
         private async Task LoadTableColumnsAsync()
         {
+            int loadVersion = ++_columnLoadVersion;
             try
             {
                 SetStatus("Loading columns...", WpfTheme.AccentDarkBrush);
@@ -660,9 +662,12 @@ namespace ElroRia.UI
                 AllowInsertCheckBox.IsChecked = existingConfig?.AllowInsert ?? true;
                 AllowDeleteCheckBox.IsChecked = existingConfig?.AllowDelete ?? true;
 
-                _tableSetupDetection = WithoutDatabricksRowVersion(await _service.DetectTableSetupAsync(entity));
+                TableSetupDetectionResult serviceDetection = await _service.DetectTableSetupAsync(entity);
+                if (loadVersion != _columnLoadVersion) return;
+                _tableSetupDetection = WithoutDatabricksRowVersion(serviceDetection);
 
                 List<EntityColumn> columns = await _service.GetEntityColumnsAsync(entity);
+                if (loadVersion != _columnLoadVersion) return;
                 // A saved key wins over the detected one, so a manual key choice survives reloads.
                 string effectivePrimaryKey = existingConfig?.PrimaryKeyColumn ?? _tableSetupDetection.PrimaryKey.ToConfigString();
                 _detectedPrimaryKey = effectivePrimaryKey;
@@ -709,6 +714,7 @@ namespace ElroRia.UI
             }
             catch (Exception ex)
             {
+                if (loadVersion != _columnLoadVersion) return;
                 SetStatus("Error: " + ex.Message, WpfTheme.ErrorBrush);
                 ConfirmationDialogWindow.ShowMessage(this, "Error", "Error loading columns: " + ex.Message, "OK");
             }
