@@ -305,7 +305,7 @@ namespace ElroRia.UI
                 {
                     // The stored value is the id, not the display text.
                     value1 = lookupItem.IdValue;
-                    value2 = string.Empty;
+                    value2 = Value2TextBox.Text ?? string.Empty;
                 }
                 else
                 {
