@@ -39,7 +39,7 @@ namespace Microsoft.Office.Interop.Excel
 
     public enum XlSortDataOption { xlSortNormal = 0 }
 
-    // Named only in `using` aliases (ExcelGrid.10.cs); no value is used.
+    // Named only in `using` aliases (ExcelGrid.DependentLookups.cs); no value is used.
     public enum XlAutoFillType { }
     public enum XlColorIndex { }
     public enum XlHAlign { }
