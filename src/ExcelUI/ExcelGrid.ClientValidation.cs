@@ -145,14 +145,14 @@ namespace ElroRia.ExcelUI
                         // length was cut off when written to the sheet. Any difference from the
                         // snapshot here means the user edited a truncated value, and saving it
                         // would overwrite the full text.
-                        if (orig.Length < 32767)
+                        if (orig.Length < SheetRenderer.MaxCellTextLength)
                             continue;
                         var cur = Convert.ToString(r[target.Value] ?? string.Empty);
                         if (string.Equals(orig, cur, StringComparison.Ordinal))
                             continue;
                         issues++;
                         firstBad ??= TryGetListCell(lo, listColumnIndexByName, i + 1, target.Key.ColumnName);
-                        msgs.AppendLine($"Row {i + 1}, {target.Key.ColumnName}: the database value is longer than an Excel cell holds ({32767:N0} characters) and cannot be edited from Excel; undo the change or refresh");
+                        msgs.AppendLine($"Row {i + 1}, {target.Key.ColumnName}: the database value is longer than an Excel cell holds ({SheetRenderer.MaxCellTextLength:N0} characters) and cannot be edited from Excel; undo the change or refresh");
                     }
                 }
                 // Both the dropdown check and the long-text check need a snapshot row. Rows

@@ -693,9 +693,9 @@ namespace ElroRia.ExcelUI
             // rejected, so this warning is as important as a skipped lookup.
             if (truncatedLookups != null && truncatedLookups.Count > 0)
             {
-                // The 100,000 figure appears only in this message text. It is formatted with the
-                // invariant culture so the separator does not change with locale.
-                message += $". The dropdown for {string.Join(", ", truncatedLookups)} holds only the first {100000.ToString("N0", CultureInfo.InvariantCulture)} values; add a lookup filter in Configure Table";
+                // The row cap is formatted with the invariant culture so the separator does not
+                // change with locale.
+                message += $". The dropdown for {string.Join(", ", truncatedLookups)} holds only the first {LookupCache.MaxRows.ToString("N0", CultureInfo.InvariantCulture)} values; add a lookup filter in Configure Table";
             }
 
             // A closing period is added only when a clause was appended. The base message already

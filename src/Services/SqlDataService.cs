@@ -852,7 +852,7 @@ namespace ElroRia.Services
             // every candidate adds an ordinal plus one parameter per key column. A 2-column key
             // gives 2080 / 3 = 693, clamped to 600; a 1-column key gives 1040, also clamped to
             // 600. The result is never below 1.
-            var maxCandidatesPerQuery = Math.Max(1, Math.Min(600, 2080 / Math.Max(1, primaryKey.Count + 1)));
+            var maxCandidatesPerQuery = Math.Max(1, Math.Min(SqlBatchHelpers.MaxBatchRows, SqlBatchHelpers.MaxBatchParameters / Math.Max(1, primaryKey.Count + 1)));
 
             for (var offset = 0; offset < candidates.Count; offset += maxCandidatesPerQuery)
             {

@@ -23,9 +23,9 @@ namespace ElroRia.Services
         /// Per-statement limits. The batch size is the lower of this parameter budget divided by
         /// the per-row cost and this row cap.
         /// </summary>
-        protected virtual int MaxBatchParameters => 2080;
+        protected virtual int MaxBatchParameters => SqlBatchHelpers.MaxBatchParameters;
 
-        protected virtual int MaxBatchRows => 600;
+        protected virtual int MaxBatchRows => SqlBatchHelpers.MaxBatchRows;
 
         protected virtual bool CountRowsWithRowCount => true;
 

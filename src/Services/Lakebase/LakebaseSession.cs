@@ -125,7 +125,7 @@ namespace ElroRia.Services.Lakebase
             var builder = new NpgsqlConnectionStringBuilder
             {
                 Host = computeHost,
-                Port = 5432,
+                Port = PostgresSqlDialect.DefaultPort,
                 Database = string.IsNullOrWhiteSpace(database) ? "databricks_postgres" : database.Trim(),
                 Username = userName,
                 Password = token,
