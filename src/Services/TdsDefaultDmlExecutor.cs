@@ -190,7 +190,7 @@ namespace ElroRia.Services
 
                 var sql = new StringBuilder();
                 sql.AppendLine("INSERT INTO " + TableName(ctx));
-                sql.AppendLine("(" + string.Join(", ", allColumnNames.Select(H.EscapeSqlIdentifier)) + ")");
+                sql.AppendLine("(" + string.Join(", ", allColumnNames.Select(SqlNames.EscapeSqlIdentifier)) + ")");
                 sql.AppendLine(SqlBatchHelpers.BuildUnionAllSelect(valueRows) + ";");
                 cmd.CommandText = sql.ToString();
                 return await ExecuteDmlAsync(cmd, ct);
@@ -229,7 +229,7 @@ namespace ElroRia.Services
                 if (ctx.RuntimeDetection.IsRuntimeCreatedUserColumn(column.ColumnName) ||
                     ctx.RuntimeDetection.IsRuntimeUpdatedUserColumn(column.ColumnName))
                 {
-                    string paramName = "@_audit_" + H.SanitizeParameterName(column.ColumnName);
+                    string paramName = "@_audit_" + SqlNames.SanitizeParameterName(column.ColumnName);
                     allColumnNames.Add(column.ColumnName);
                     valueExpressionBuilders.Add((rowIndex, row) =>
                     {
@@ -519,7 +519,7 @@ namespace ElroRia.Services
                 // The row-version test sits in the MATCHED condition. A stale version makes the
                 // row not match, so the affected count drops and the caller's check throws.
                 if (hasRowVersion)
-                    sql.Append(" AND T." + H.EscapeSqlIdentifier(ctx.Entity.RowVersionColumn) + " = B." + H.EscapeSqlIdentifier("__RowVersion"));
+                    sql.Append(" AND T." + SqlNames.EscapeSqlIdentifier(ctx.Entity.RowVersionColumn) + " = B." + SqlNames.EscapeSqlIdentifier("__RowVersion"));
                 sql.AppendLine();
                 sql.AppendLine("  THEN UPDATE SET " + string.Join(", ", setStatements) + ";");
                 cmd.CommandText = sql.ToString();
@@ -536,8 +536,8 @@ namespace ElroRia.Services
                 // Each column is written only when its bit is set in the row's mask. Otherwise the
                 // column keeps T's value. This lets rows with different column sets share one
                 // statement.
-                string column = H.EscapeSqlIdentifier(updateColumns[columnIndex].ColumnName);
-                string batchValue = H.EscapeSqlIdentifier(SqlBatchHelpers.BatchValueAlias(columnIndex));
+                string column = SqlNames.EscapeSqlIdentifier(updateColumns[columnIndex].ColumnName);
+                string batchValue = SqlNames.EscapeSqlIdentifier(SqlBatchHelpers.BatchValueAlias(columnIndex));
                 statements.Add(
                     $"{column} = CASE WHEN {SqlBatchHelpers.BuildMaskTest("B", columnIndex)} THEN B.{batchValue} ELSE T.{column} END");
             }
@@ -551,15 +551,15 @@ namespace ElroRia.Services
 
                 if (ctx.RuntimeDetection.IsRuntimeUpdatedTimestampColumn(col.ColumnName))
                 {
-                    statements.Add($"{H.EscapeSqlIdentifier(col.ColumnName)} = {AuditTimestampSql(col)}");
+                    statements.Add($"{SqlNames.EscapeSqlIdentifier(col.ColumnName)} = {AuditTimestampSql(col)}");
                     continue;
                 }
 
                 if (!ctx.RuntimeDetection.IsRuntimeUpdatedUserColumn(col.ColumnName))
                     continue;
 
-                string paramName = "@_audit_" + H.SanitizeParameterName(col.ColumnName);
-                statements.Add($"{H.EscapeSqlIdentifier(col.ColumnName)} = {paramName}");
+                string paramName = "@_audit_" + SqlNames.SanitizeParameterName(col.ColumnName);
+                statements.Add($"{SqlNames.EscapeSqlIdentifier(col.ColumnName)} = {paramName}");
                 if (!cmd.Parameters.Contains(paramName))
                     cmd.Parameters.AddWithValue(paramName, (object)ctx.UserPrincipalName ?? DBNull.Value);
             }
@@ -578,7 +578,7 @@ namespace ElroRia.Services
                 foreach (var col in ctx.Columns.Where(c => c.IsEditable && jsonData.ContainsKey(c.ColumnName)))
                 {
                     string pName = "@V" + paramIdx++.ToString(System.Globalization.CultureInfo.InvariantCulture);
-                    setClauses.Add($"{H.EscapeSqlIdentifier(col.ColumnName)} = {pName}");
+                    setClauses.Add($"{SqlNames.EscapeSqlIdentifier(col.ColumnName)} = {pName}");
                     SqlBatchHelpers.AddTypedParameter(cmd, pName, ConvertToParameterValue(jsonData[col.ColumnName], col), col);
                 }
 
@@ -592,15 +592,15 @@ namespace ElroRia.Services
 
                     if (ctx.RuntimeDetection.IsRuntimeUpdatedTimestampColumn(col.ColumnName))
                     {
-                        setClauses.Add($"{H.EscapeSqlIdentifier(col.ColumnName)} = {AuditTimestampSql(col)}");
+                        setClauses.Add($"{SqlNames.EscapeSqlIdentifier(col.ColumnName)} = {AuditTimestampSql(col)}");
                         continue;
                     }
 
                     if (!ctx.RuntimeDetection.IsRuntimeUpdatedUserColumn(col.ColumnName))
                         continue;
 
-                    string pName = "@_audit_" + H.SanitizeParameterName(col.ColumnName);
-                    setClauses.Add($"{H.EscapeSqlIdentifier(col.ColumnName)} = {pName}");
+                    string pName = "@_audit_" + SqlNames.SanitizeParameterName(col.ColumnName);
+                    setClauses.Add($"{SqlNames.EscapeSqlIdentifier(col.ColumnName)} = {pName}");
                     if (!cmd.Parameters.Contains(pName))
                         cmd.Parameters.AddWithValue(pName, (object)ctx.UserPrincipalName ?? DBNull.Value);
                 }
@@ -622,7 +622,7 @@ namespace ElroRia.Services
                 // carries a value. Otherwise the update matches on key alone.
                 if (!string.IsNullOrEmpty(ctx.Entity.RowVersionColumn) && row.RowVersion != null)
                 {
-                    whereSql.AppendLine("  AND " + H.EscapeSqlIdentifier(ctx.Entity.RowVersionColumn) + " = @RowVersion");
+                    whereSql.AppendLine("  AND " + SqlNames.EscapeSqlIdentifier(ctx.Entity.RowVersionColumn) + " = @RowVersion");
                     cmd.Parameters.AddWithValue("@RowVersion", row.RowVersion);
                 }
                 whereSql.Append(";");
@@ -701,7 +701,7 @@ namespace ElroRia.Services
                 sql.AppendLine("  ON " + SqlBatchHelpers.BuildBatchPrimaryKeyJoin(ctx.PrimaryKey, "T", "B"));
                 sql.Append("WHEN MATCHED");
                 if (hasRowVersion)
-                    sql.Append(" AND T." + H.EscapeSqlIdentifier(ctx.Entity.RowVersionColumn) + " = B." + H.EscapeSqlIdentifier("__RowVersion"));
+                    sql.Append(" AND T." + SqlNames.EscapeSqlIdentifier(ctx.Entity.RowVersionColumn) + " = B." + SqlNames.EscapeSqlIdentifier("__RowVersion"));
                 sql.AppendLine();
                 sql.AppendLine("  THEN DELETE;");
                 cmd.CommandText = sql.ToString();
@@ -726,7 +726,7 @@ namespace ElroRia.Services
                     _convertToSqlValue);
                 if (!string.IsNullOrEmpty(ctx.Entity.RowVersionColumn) && row.RowVersion != null)
                 {
-                    sql.AppendLine("  AND " + H.EscapeSqlIdentifier(ctx.Entity.RowVersionColumn) + " = @RowVersion");
+                    sql.AppendLine("  AND " + SqlNames.EscapeSqlIdentifier(ctx.Entity.RowVersionColumn) + " = @RowVersion");
                     cmd.Parameters.AddWithValue("@RowVersion", row.RowVersion);
                 }
                 sql.Append(";");
@@ -874,7 +874,7 @@ namespace ElroRia.Services
 
         protected static string TableName(DmlContext ctx)
         {
-            return H.EscapeSqlIdentifier(ctx.Entity.SchemaName) + "." + H.EscapeSqlIdentifier(ctx.Entity.TableName);
+            return SqlNames.EscapeSqlIdentifier(ctx.Entity.SchemaName) + "." + SqlNames.EscapeSqlIdentifier(ctx.Entity.TableName);
         }
 
         protected async Task<int> ExecuteDmlAsync(SqlCommand cmd, CancellationToken ct)
@@ -896,7 +896,7 @@ namespace ElroRia.Services
                 : Convert.ToInt32(rowCount.Value, System.Globalization.CultureInfo.InvariantCulture);
         }
 
-        protected static class H
+        protected static class SqlNames
         {
             public static string EscapeSqlIdentifier(string id)
             {
