@@ -46,8 +46,7 @@ namespace ElroRia.ExcelUI
 
             try
             {
-                bool was = true;
-                was = _app.Interactive;
+                bool was = _app.Interactive;
                 _app.Interactive = false;
                 // Reading and then restoring Interactive makes Excel reject the call while a cell
                 // is being edited, which surfaces as a COMException; the original value is put
@@ -78,7 +77,6 @@ namespace ElroRia.ExcelUI
 
         private async Task RefreshSheetAsync(string sheetName, EntityInfo entity, CancellationToken ct = default)
         {
-            _ = System.Diagnostics.Stopwatch.StartNew();
             var previous = _state.CurrentEntity;
             int delayMs = 400;
             Exception lastError = null;
