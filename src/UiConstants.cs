@@ -24,17 +24,10 @@ namespace ElroRia
 
         /// <summary>
         /// An Excel-legal sheet name for a table: without the characters Excel forbids, at most
-        /// 31 characters (28 and "..." when longer), and "Data" when nothing is left. Cleans names
-        /// the same way as the sheet lookups of ExcelGrid and SheetRenderer.
+        /// 31 characters (28 and "..." when longer), and "Data" when nothing is left: the rule
+        /// SheetRenderer and ExcelGrid's sheet lookups use.
         /// </summary>
-        public static string SheetNameFor(string name)
-        {
-            var invalidChars = new[] { ':', '\\', '/', '?', '*', '[', ']' };
-            string clean = new string((name ?? string.Empty).Where(c => !invalidChars.Contains(c)).ToArray()).Trim();
-            if (clean.Length > 31)
-                clean = clean.Substring(0, 28) + "...";
-            return clean.Length == 0 ? "Data" : clean;
-        }
+        public static string SheetNameFor(string name) => ExcelUI.SheetRenderer.TruncateSheetName(name);
 
         /// <summary>
         /// Base address of the setup API, from the environment variable ELRORIA_API_BASE

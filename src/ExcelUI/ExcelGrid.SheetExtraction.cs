@@ -108,32 +108,7 @@ namespace ElroRia.ExcelUI
             return ws2;
         }
 
-        private string TruncateSheetName(string name)
-        {
-            if (string.IsNullOrWhiteSpace(name))
-                return "Data";
-
-            // These are the characters Excel rejects in sheet names. They are removed before the
-            // length check, so the limit applies to the cleaned name.
-            var invalidChars = new char[] { ':', '\\', '/', '?', '*', '[', ']' };
-            var sanitized = new string(name
-                .Where(c => !invalidChars.Contains(c))
-                .ToArray()).Trim();
-
-            if (sanitized.Length > 31)
-            {
-                // Keep 28 characters and add "...", so a 40-character name becomes 28 + 3 = 31
-                // characters, which is Excel's sheet-name limit.
-                sanitized = sanitized.Substring(0, 28) + "...";
-            }
-
-            // A name made only of rejected characters ends up empty, so it falls back to the same
-            // default as a blank input.
-            if (string.IsNullOrWhiteSpace(sanitized))
-                sanitized = "Data";
-
-            return sanitized;
-        }
+        private string TruncateSheetName(string name) => SheetRenderer.TruncateSheetName(name);
 
         private static Excel.ListColumn FindListColumn(Excel.ListObject lo, string name)
         {

@@ -83,7 +83,7 @@ namespace ElroRia.ExcelUI
         /// Drops characters Excel forbids in sheet names and limits the result to 31 characters. An
         /// empty or whitespace name, or one that is empty after cleaning, becomes "Data".
         /// </summary>
-        private string TruncateSheetName(string name)
+        internal static string TruncateSheetName(string name)
         {
             if (string.IsNullOrWhiteSpace(name))
                 return "Data";
