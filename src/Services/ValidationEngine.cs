@@ -422,9 +422,9 @@ namespace ElroRia.Services
                 return true;
             }
 
-            // Dates are tried before numbers, so a string that parses as both is treated as a
-            // date.
-            if (DateTime.TryParse(valueStr, out dateVal))
+            // Dates are tried before numbers, except that plain decimal text such as "7.5", which
+            // also parses as a date, is a number.
+            if (!double.TryParse(valueStr, NumberStyles.Float, CultureInfo.InvariantCulture, out _) && DateTime.TryParse(valueStr, out dateVal))
             {
                 isDate = true;
                 return true;

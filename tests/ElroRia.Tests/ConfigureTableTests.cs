@@ -199,10 +199,11 @@ INSERT INTO public.people VALUES (1,'A','r1','x'),(2,'A','r2','y'),(3,'B',NULL,'
     {
         private static DataTable Column(string values)
         {
-            // As the sheet hands them over (Range.Value2): numbers and date serials are doubles.
+            // As the sheet hands them over (Range.Value2): numbers and date serials are doubles; a
+            // leading ' keeps the value as text, as in Excel.
             var t = new DataTable();
             t.Columns.Add("v", typeof(object));
-            foreach (var v in values.Split('|')) t.Rows.Add(double.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out double d) ? (object)d : v);
+            foreach (var v in values.Split('|')) t.Rows.Add(v.StartsWith("'") ? v.Substring(1) : double.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out double d) ? (object)d : v);
             return t;
         }
 
@@ -222,6 +223,7 @@ INSERT INTO public.people VALUES (1,'A','r1','x'),(2,'A','r2','y'),(3,'B',NULL,'
         [InlineData(ValidationRuleType.MinValue, "10", "10|9.5|abc", "2")]
         [InlineData(ValidationRuleType.MinValue, "2024-01-01", "45292|45291|2023-12-31", "2,3")]
         [InlineData(ValidationRuleType.MaxValue, "10", "10|10.5", "2")]
+        [InlineData(ValidationRuleType.MaxValue, "10", "'7.5|'10.5", "2")]
         [InlineData(ValidationRuleType.InList, "Active, Pending", "active| Pending |Closed", "3")]
         [InlineData(ValidationRuleType.NotInList, "x,y", "X|z", "1")]
         public void Each_rule_type_flags_the_rows_that_break_it(ValidationRuleType type, string ruleValue, string values, string badRows)
