@@ -2221,18 +2221,20 @@ namespace ElroRia.Services
         {
             var normalized = (text ?? string.Empty).Trim();
             // Invariant ISO formats are tried first, so "2024-01-02" means January 2 regardless of
-            // locale. The current culture is only the last resort.
+            // locale. The current culture comes before the invariant one, so day-first dates keep
+            // their meaning.
             return DateTime.TryParseExact(normalized, IsoDateTimeFormats, CultureInfo.InvariantCulture, DateTimeStyles.None, out value)
-                || DateTime.TryParse(normalized, CultureInfo.InvariantCulture, DateTimeStyles.None, out value)
-                || DateTime.TryParse(normalized, CultureInfo.CurrentCulture, DateTimeStyles.None, out value);
+                || DateTime.TryParse(normalized, CultureInfo.CurrentCulture, DateTimeStyles.None, out value)
+                || DateTime.TryParse(normalized, CultureInfo.InvariantCulture, DateTimeStyles.None, out value);
         }
 
         internal static bool TryParseDateTimeOffset(string text, out DateTimeOffset value)
         {
             var normalized = (text ?? string.Empty).Trim();
-            // Text without an offset is assumed to be local time.
-            return DateTimeOffset.TryParse(normalized, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out value)
-                || DateTimeOffset.TryParse(normalized, CultureInfo.CurrentCulture, DateTimeStyles.AssumeLocal, out value);
+            // Text without an offset is assumed to be local time. The current culture comes first,
+            // so day-first dates keep their meaning.
+            return DateTimeOffset.TryParse(normalized, CultureInfo.CurrentCulture, DateTimeStyles.AssumeLocal, out value)
+                || DateTimeOffset.TryParse(normalized, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out value);
         }
 
         private static byte[] HexStringToByteArray(string hex)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -272,6 +273,28 @@ namespace ElroRia.Tests
             "  CONSTRAINT orders_pk PRIMARY KEY (id))\n" +
             "USING delta\n" +
             "TBLPROPERTIES ('delta.feature.allowColumnDefaults' = 'supported')";
+
+        [Fact]
+        public void Typed_day_first_dates_keep_their_meaning_in_a_day_first_culture()
+        {
+            var previous = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("en-GB");
+            try
+            {
+                Assert.True(SqlDataService.TryParseDateTime("5/3/2024", out var sqlDate));
+                Assert.Equal(new DateTime(2024, 3, 5), sqlDate);
+                Assert.True(SqlDataService.TryParseDateTimeOffset("05/03/2024 10:00 +01:00", out var offset));
+                Assert.Equal(new DateTime(2024, 3, 5, 10, 0, 0), offset.DateTime);
+                Assert.Equal(new DateTime(2024, 3, 5), typeof(DatabricksDataService).GetMethod("ConvertParameterValue", BindingFlags.NonPublic | BindingFlags.Static)
+                    .Invoke(null, new object[] { "05/03/2024", new EntityColumn { ColumnName = "d", SqlDataType = "date" } }));
+                Assert.Equal(new DateTime(2024, 3, 5), typeof(PostgresDataService).GetMethod("ParseDateTime", BindingFlags.NonPublic | BindingFlags.Static)
+                    .Invoke(null, new object[] { "05/03/2024", "05/03/2024" }));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = previous;
+            }
+        }
 
         [Fact]
         public void Show_create_table_classifies_identity_generated_and_default_columns()

@@ -1675,11 +1675,10 @@ namespace ElroRia.Services.Databricks
                 case "date":
                 case "timestamp_ltz":
                 case "timestamp_ntz":
-                    // The invariant culture is tried first so ISO text parses the same on every
-                    // machine. The user's culture then allows locally typed dates such as
-                    // day-first formats.
-                    if (DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces, out var dateValue) ||
-                        DateTime.TryParse(text, CultureInfo.CurrentCulture, DateTimeStyles.AllowWhiteSpaces, out dateValue))
+                    // The user's culture is tried first so locally typed dates such as day-first
+                    // formats keep their meaning; ISO text parses the same in either culture.
+                    if (DateTime.TryParse(text, CultureInfo.CurrentCulture, DateTimeStyles.AllowWhiteSpaces, out var dateValue) ||
+                        DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces, out dateValue))
                         return dateValue; // Databricks literals accept zero to six fractional digits; .NET supports seven.
                     // Databricks treats malformed SQL literals as NULL instead of
                     // failing the statement. Keep the typed value so the statement

@@ -974,11 +974,11 @@ namespace ElroRia.Services.Postgres
             // Example: 45000 is 2023-03-15.
             if (text == null) return DateTime.FromOADate(Convert.ToDouble(value, CultureInfo.InvariantCulture));
             DateTime result;
-            // The invariant culture is tried first so ISO text is read the same way on every
-            // machine. The current culture then handles locale formats, and a number last is read
-            // as a serial.
-            if (DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces, out result) ||
-                DateTime.TryParse(text, CultureInfo.CurrentCulture, DateTimeStyles.AllowWhiteSpaces, out result)) return result;
+            // The current culture is tried first so locale formats such as day-first dates keep
+            // their meaning (ISO text reads the same in either culture), then the invariant
+            // culture, and a number last is read as a serial.
+            if (DateTime.TryParse(text, CultureInfo.CurrentCulture, DateTimeStyles.AllowWhiteSpaces, out result) ||
+                DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces, out result)) return result;
             double numeric;
             if (double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out numeric)) return DateTime.FromOADate(numeric);
             throw new FormatException("'" + text + "' is not a date.");
