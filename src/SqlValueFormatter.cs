@@ -28,7 +28,8 @@ namespace ElroRia
                 case string s:       return s;
                 case bool b:         return b ? bool.TrueString : bool.FalseString;
                 case double d:       return FromDouble(d);
-                case float f:        return FromDouble(f);
+                // A float goes through its own round-trip text, so 0.1f stays "0.1".
+                case float f:        return FromDouble(double.Parse(f.ToString("R", CultureInfo.InvariantCulture), CultureInfo.InvariantCulture));
                 case decimal m:      return m.ToString(CultureInfo.InvariantCulture);
                 case DateTime dt:    return FromDateTime(dt);
                 case DateTimeOffset dto:

@@ -106,6 +106,7 @@ CREATE TABLE public.off_t (id int PRIMARY KEY); CREATE TABLE public.new_t (id in
             Assert.Null(SqlValueFormatter.ToText(DBNull.Value));
             Assert.Equal("1000000000000000", SqlValueFormatter.ToText(1e15));
             Assert.Equal("0.1", SqlValueFormatter.ToText(0.1));
+            Assert.Equal("0.1", SqlValueFormatter.ToText(0.1f));
             Assert.Equal("1E+21", SqlValueFormatter.ToText(1e21));
             Assert.Equal("5.50", SqlValueFormatter.ToText(5.50m));
             Assert.Equal("2024-03-05", SqlValueFormatter.ToText(new DateTime(2024, 3, 5)));
